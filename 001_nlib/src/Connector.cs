@@ -299,7 +299,7 @@ namespace nlib
                         {
                             // Each pair is applied in turn; an exception or an illegal position
                             // rejects the whole move and disconnects before anything is committed.
-                            other.changePos(buf[i], buf[i + 1], ref isPositionLegal, ref forceSync);
+                            other.changePos(buf[i], buf[i + 1], out isPositionLegal, out forceSync);
                         }
                         catch (Exception)
                         {

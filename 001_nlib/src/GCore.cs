@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
-using NativeComm.ads;
 using NativeComm.core;
-using NativeComm.query;
-using NativeComm.replay;
-using NativeComm.storage;
 using NativeComm.storage2;
-using NativeComm.sync;
 using NativeComm.util;
-using NativeComm.util.locale;
-using NativeComm.util.test;
 using UnityEngine;
 
 namespace nlib

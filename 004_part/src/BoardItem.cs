@@ -6,15 +6,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BubbleEngine;
 
-public enum SwipeDirection
-{
-    None,
-    Left,
-    Right,
-    Up,
-    Down
-}
-
 /// <summary>
 /// One board cell's view: it maps its bubble type to sprites, turns drags into swipe directions
 /// that request swaps, and shows the power badge.

@@ -177,7 +177,7 @@ public class GameController : MonoBehaviour
         int attacksCount = 0;
         foreach (GameBoardChange c in changes)
         {
-            if (c.type == GameBoardChange.GameBoardChangeType.DELETE)
+            if (c.type == GameBoardChange.GameBoardChangeType.Delete)
             {
                 foreach (GameBoardChangeGroup group in c.getPointsRemovedByGroups())
                 {
@@ -203,7 +203,7 @@ public class GameController : MonoBehaviour
         foreach (GameBoardChange change in changes)
         {
             // delete
-            if (change.type == GameBoardChange.GameBoardChangeType.DELETE)
+            if (change.type == GameBoardChange.GameBoardChangeType.Delete)
             {
                 boardData.HighlightDeletedObjects(change.getDeleted());
 
@@ -254,13 +254,13 @@ public class GameController : MonoBehaviour
                     }
                 }
             }
-            else if (change.type == GameBoardChange.GameBoardChangeType.MOVE)
+            else if (change.type == GameBoardChange.GameBoardChangeType.Move)
             {
                 boardData.MergeMovedObjects(change.getMoved());
 
                 yield return new WaitForSeconds(0.3f);
             }
-            else if (change.type == GameBoardChange.GameBoardChangeType.TRANSFORM)
+            else if (change.type == GameBoardChange.GameBoardChangeType.Transform)
             {
                 boardData.PowerActivated(change.getPowerActivated());
 
@@ -344,7 +344,7 @@ public class GameController : MonoBehaviour
             int attacksCount = 0;
             foreach (GameBoardChange c in changeSet.getChanges())
             {
-                if (c.type == GameBoardChange.GameBoardChangeType.DELETE)
+                if (c.type == GameBoardChange.GameBoardChangeType.Delete)
                 {
                     foreach (GameBoardChangeGroup group in c.getPointsRemovedByGroups())
                     {
@@ -367,7 +367,7 @@ public class GameController : MonoBehaviour
             foreach (GameBoardChange change in changeSet.getChanges())
             {
                 // delete
-                if (change.type == GameBoardChange.GameBoardChangeType.DELETE)
+                if (change.type == GameBoardChange.GameBoardChangeType.Delete)
                 {
                     foreach (GameBoardChangeGroup changeGroup in change.getPointsRemovedByGroups())
                     {

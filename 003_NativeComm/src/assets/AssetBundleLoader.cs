@@ -2,7 +2,7 @@ using fastJSON;
 using System;
 using System.Collections.Generic;
 using NativeComm.core;
-using NComm;
+using static NativeComm.NComm;
 using UnityEngine;
 using WSA.util;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using fastJSON;
-using NComm;
+using static NativeComm.NComm;
 
 namespace NativeComm.assets
 {

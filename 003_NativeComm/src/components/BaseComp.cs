@@ -13,6 +13,10 @@ public abstract class BaseComp
 	public const int OK = 1;
 	public const int ERROR = 2;
 
+	// Indices into the callbacks stored by addCallbacks(onSuccess, onError).
+	protected const int CB_SUCCESS = 0;
+	protected const int CB_ERROR = 1;
+
 	private NComm nComm;
 	private readonly int commId;
 
@@ -59,6 +63,14 @@ public abstract class BaseComp
 
 	protected T getCallback<T>(int reqId, int index){
 		return (T) getCallbacks(reqId)[index];
+	}
+
+	protected T getCallback<T>(int reqId){
+		return getCallback<T>(reqId, CB_SUCCESS);
+	}
+
+	protected void send(int command){
+		send(command, 0);
 	}
 	
 	protected void send(int command, int reqId){

@@ -744,7 +744,7 @@ namespace NativeComm.core {
 
         public bool mustShowQuitButton() {
             NComm.Platform pl = getPlatform();
-            if (pl == NComm.Platform.WSA && !WSA.isRunningOnPhone()) {
+            if (pl == NComm.Platform.WSA && !WSA.WSAStub.isRunningOnPhone()) {
                 return true;
             }
             return false;
@@ -1094,7 +1094,7 @@ namespace NativeComm.core {
 
         public bool isPlatformConsole() {
             if (getPlatform() == NComm.Platform.WSA) {
-                return WSA.isConsole();
+                return WSA.WSAStub.isConsole();
             }
             return isConsole;
         }
@@ -1115,7 +1115,7 @@ namespace NativeComm.core {
                 case NComm.Platform.OSX:
                     return true;
                 case NComm.Platform.WSA:
-                    if (!WSA.isRunningOnPhone() && !WSA.isTouchCapable() && !WSA.isConsole()) {
+                    if (!WSA.WSAStub.isRunningOnPhone() && !WSA.WSAStub.isTouchCapable() && !WSA.WSAStub.isConsole()) {
                         return true;
                     }
                     break;
@@ -1207,13 +1207,13 @@ namespace NativeComm.core {
                 hasInAppCallback = true;
                 getStore().initListener((st) => {
                     switch (st.state) {
-                        case StoreTransaction.PURCHASED:
+                        case StoreTransaction.STATE_OK:
                             onInAppCallback(true, st.productId, false);
                             break;
-                        case StoreTransaction.RESTORED:
+                        case StoreTransaction.STATE_RESTORED:
                             onInAppCallback(true, st.productId, true);
                             break;
-                        case StoreTransaction.FAILED:
+                        case StoreTransaction.STATE_ERROR:
                             onInAppCallback(false, st.productId, false);
                             break;
                     }
@@ -1472,7 +1472,7 @@ namespace NativeComm.core {
                     bool gcv = false;
                     switch (getPlatform()) {
                         case NComm.Platform.WSA:
-                            if (WSA.isRunningOnPhone()) {
+                            if (WSA.WSAStub.isRunningOnPhone()) {
                                 gcv = true;
                             }
                             break;                          

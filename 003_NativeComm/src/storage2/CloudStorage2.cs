@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.Remoting.Contexts;
 using System.Security.Cryptography;
 using NativeComm.components;
 using NativeComm.components.gamelib;
