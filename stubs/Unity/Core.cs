@@ -13,7 +13,15 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name;
+        string objectName;
+
+        /// <summary>A component's name is its object's.</summary>
+        public string name
+        {
+            get { return this is Component c && c.gameObject != null ? c.gameObject.name : objectName; }
+            set { objectName = value; }
+        }
+
         internal bool destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -225,8 +233,18 @@ namespace UnityEngine
         {
             for (Type type = GetType(); type != typeof(Object); type = type.BaseType)
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (f.GetValue(this) is Object o && map.TryGetValue(o, out var mapped))
+                {
+                    object v = f.GetValue(this);
+                    if (v is Object o && map.TryGetValue(o, out var mapped))
                         f.SetValue(this, mapped);
+                    else if (v is IList list && !(v is Array))
+                    {
+                        // Serialized lists are copied, so a clone never shares the prefab's.
+                        var copy = (IList)Activator.CreateInstance(v.GetType());
+                        foreach (var item in list) copy.Add(item);
+                        f.SetValue(this, copy);
+                    }
+                }
         }
     }
 
