@@ -50,9 +50,18 @@ namespace Host
             return 0;
         }
 
+        /// <summary>Active, and not inside a faded-out canvas group.</summary>
         static bool Visible(Component c)
         {
-            return c != null && c.gameObject.activeInHierarchy;
+            if (c == null || !c.gameObject.activeInHierarchy)
+                return false;
+            for (var t = c.transform; t != null; t = t.parent)
+            {
+                var group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.alpha <= 0)
+                    return false;
+            }
+            return true;
         }
 
         /// <summary>Pointer down on the bubble at row and col, then a quick drag of 100 pixels.</summary>

@@ -15,8 +15,9 @@ namespace nlib
     /// </summary>
     public class Connector
     {
-        const string HOST = "dev.gameserver.example";
-        const int PORT = 4421;
+        // The server can be set through GAME_SERVER_HOST and GAME_SERVER_PORT.
+        static readonly string HOST = Environment.GetEnvironmentVariable("GAME_SERVER_HOST") ?? "dev.gameserver.example";
+        static readonly int PORT = int.Parse(Environment.GetEnvironmentVariable("GAME_SERVER_PORT") ?? "4421");
 
         const int PROTOCOL_VERSION = 1;
 
