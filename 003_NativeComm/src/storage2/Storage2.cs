@@ -17,14 +17,13 @@ namespace NativeComm.storage2
     /// </summary>
     public class Storage2
     {
-        private static bool cloudSync;
-        private static bool cloudOnlyData;
-
         private readonly string name;
         private readonly string pass;
         private readonly bool isLegacyRW;
         private readonly object saveLock = new object();
 
+        private bool cloudSync;
+        private bool cloudOnlyData;
         private Dictionary<string, object> data;
         private UserInfo dataUser;
         private bool inited;
@@ -41,13 +40,10 @@ namespace NativeComm.storage2
         }
 
         /// <summary>
-        /// Loads every storage from disk, then calls back. The two flags hold for all storages.
+        /// Gives every storage the two flags and loads it from disk, then calls back.
         /// </summary>
         public static void masterInit(Dictionary<string, Storage2> storages, bool isCloudStorageAvailable, bool hasCloudOnlyUserData, Action onDone)
         {
-            cloudSync = isCloudStorageAvailable;
-            cloudOnlyData = hasCloudOnlyUserData;
-
             int[] left = { storages.Count };
             if (left[0] == 0)
             {
@@ -56,6 +52,8 @@ namespace NativeComm.storage2
             }
             foreach (Storage2 st in new List<Storage2>(storages.Values))
             {
+                st.cloudSync = isCloudStorageAvailable;
+                st.cloudOnlyData = hasCloudOnlyUserData;
                 st.loadStorageData(null, () =>
                 {
                     if (--left[0] == 0)
