@@ -93,7 +93,7 @@ namespace Game.Tests
 
         public static string Screen
         {
-            get { return ScreenManager.Instance.CurrentScreen.name; }
+            get { return ScreenManager.Instance?.CurrentScreen?.name; }
         }
 
         public static string Label(string name)
