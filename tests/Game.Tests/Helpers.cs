@@ -63,6 +63,7 @@ namespace Game.Tests
 
         public static void Start()
         {
+            if (!started && Environment.GetEnvironmentVariable("DEBUG_LOG") != null) { var w = new StreamWriter(Environment.GetEnvironmentVariable("DEBUG_LOG"), true) { AutoFlush = true }; Console.SetOut(w); }
             if (started)
             {
                 BackToConnectScreen();
@@ -155,6 +156,7 @@ namespace Game.Tests
         /// <summary>Runs the body with another data folder, then puts the game's back.</summary>
         public static void InFolder(Action body)
         {
+            Start();
             Application.persistentDataPath = Path.Combine(DataFolder, "other-" + Guid.NewGuid().ToString("N"));
             try
             {

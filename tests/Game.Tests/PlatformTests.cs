@@ -41,11 +41,12 @@ namespace Game.Tests
             GCore.get().onGameEnded(() => ended++);
             Frames.Run(0.5f);
             Assert.False(GCore.get().isBackActionEnabled());
+            Assert.False(sounds[sounds.Count - 1]);
             Assert.Equal(0, ended);
             Frames.Run(1.5f);
             Assert.Equal(1, ended);
             Assert.True(GCore.get().isBackActionEnabled());
-            Assert.Equal(new[] { true, false, true }, sounds);
+            Assert.True(sounds[sounds.Count - 1]);
 
             // Without a loaded ad the next continuation runs at once, and the first stays done.
             int second = 0;

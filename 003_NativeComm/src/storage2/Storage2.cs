@@ -31,6 +31,7 @@ namespace NativeComm.storage2
         private bool needsToCommit;
         private bool inCommit;
         private int commitIndex;
+        private int savingIndex;
 
         public Storage2(string name, string pass, bool isLegacyRW)
         {
@@ -135,11 +136,14 @@ namespace NativeComm.storage2
             }
         }
 
+        /// <summary>
+        /// True once a newer commit has started saving; a commit a subclass dropped does not count.
+        /// </summary>
         protected bool hasWrongCommitIndex(int commitIndex)
         {
             lock (saveLock)
             {
-                return commitIndex != this.commitIndex;
+                return commitIndex != savingIndex;
             }
         }
 
@@ -163,6 +167,10 @@ namespace NativeComm.storage2
         /// </summary>
         protected virtual void saveData(UserInfo uInfo, bool forced, bool resolve, int commitIndex, Action<string, bool> cb)
         {
+            lock (saveLock)
+            {
+                savingIndex = commitIndex;
+            }
             string sData = JsonSerializer.Serialize(data ?? new Dictionary<string, object>());
             bool hasChanges = needsToCommit;
             needsToCommit = false;
