@@ -33,6 +33,9 @@ namespace NativeComm {
         public const int ANDROID_AMAZON_FIRE_TV = 6;
         public const int THIRD_PARTY_TIZEN_SAMSUNG = 7;
 
+        // The Java class of the Android native side
+        private const string ANDROID_CLASS = "nativecomm.NComm";
+
         private static NComm instance;
 
         private readonly Platform platform;
@@ -102,6 +105,11 @@ namespace NativeComm {
             switch (platform) {
                 case Platform.WSA:
                     wsa.onHandleCommand(component, command, reqId, arg1, arg2, data);
+                    break;
+                case Platform.Android:
+                    Type javaClass = Type.GetType("UnityEngine.AndroidJavaClass, UnityEngine");
+                    AndroidNativeComm.getCallStaticMethod(javaClass).Invoke(Activator.CreateInstance(javaClass, ANDROID_CLASS),
+                        new object[] { "send", new object[] { component, command, reqId, arg1, arg2, toJson(data) } });
                     break;
                 case Platform.iOS:
                     iOSNativeComm.sendiOSCommand(component, command, reqId, arg1, arg2, toJson(data));

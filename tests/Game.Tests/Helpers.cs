@@ -63,7 +63,6 @@ namespace Game.Tests
 
         public static void Start()
         {
-            if (!started && Environment.GetEnvironmentVariable("DEBUG_LOG") != null) { var w = new StreamWriter(Environment.GetEnvironmentVariable("DEBUG_LOG"), true) { AutoFlush = true }; Console.SetOut(w); }
             if (started)
             {
                 BackToConnectScreen();
