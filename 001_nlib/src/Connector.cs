@@ -370,6 +370,10 @@ namespace nlib
 
         protected static void sendData(Socket s, byte[] data, int len)
         {
+            // A connection closed by disconnect has no socket; like a disconnected one, it sends
+            // nothing.
+            if (s == null)
+                return;
             // Sends are locked on the socket, so frames from the reader thread and the game thread
             // never interleave.
             lock (s)

@@ -19,12 +19,16 @@ namespace Game.Tests
     /// <summary>Drives the engine stand-in's frame loop in fixed steps.</summary>
     static class Frames
     {
+        /// <summary>
+        /// Steps until done. Sockets and worker threads run in real time, so the limit is real
+        /// seconds too, however far the frames have gone.
+        /// </summary>
         public static void Until(Func<bool> done, float seconds = 30, float step = 0.05f)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            for (float t = 0; !done(); t += step)
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done())
             {
-                if (t > seconds || DateTime.UtcNow > deadline)
+                if (DateTime.UtcNow > deadline)
                     throw new TimeoutException("condition not met in " + seconds + " s");
                 EngineLoop.step(step);
                 Thread.Sleep(1);
@@ -77,6 +81,8 @@ namespace Game.Tests
             Scenes.Register();
             EngineLoop.loadScene("InitalScene");
             Frames.Until(() => ScreenManager.Instance != null && ScreenManager.Instance.CurrentScreen == ScreenManager.Instance.connectScreen);
+            // The connect screen starts, reading the saved name, a frame later.
+            Frames.Run(0.5f);
         }
 
         /// <summary>Ends whatever the last test left running and waits on the connect screen.</summary>

@@ -142,6 +142,8 @@ namespace Game.Tests
                     partner.JoinWaitingPlayer();
                     Frames.Until(() => TheGame.Screen == "GameplayScreen" && Scenes.BoardStats.otherPlayer.Username == "ben");
                 });
+                // A later single-player game over finds the connection closed and sends nothing.
+                ServerController.Instance.OnGameOver();
             }
             finally { server.Stop(); }
         }

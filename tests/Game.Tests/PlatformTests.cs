@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Device;
@@ -138,21 +139,34 @@ namespace Game.Tests
         public void WebRequestReachesALocalListener()
         {
             TheGame.Start();
-            int port = TheGame.FreePort();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add("http://localhost:" + port + "/");
+            var listener = new TcpListener(IPAddress.IPv6Any, 0);
+            listener.Server.DualMode = true;
             listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             new Thread(() =>
             {
-                var ctx = listener.GetContext();
-                var body = Encoding.UTF8.GetBytes("hello " + ctx.Request.Url.AbsolutePath);
-                ctx.Response.OutputStream.Write(body, 0, body.Length);
-                ctx.Response.Close();
+                try
+                {
+                    using var client = listener.AcceptTcpClient();
+                    var stream = client.GetStream();
+                    var request = new StringBuilder();
+                    var buf = new byte[1024];
+                    while (!request.ToString().Contains("\r\n\r\n"))
+                        request.Append(Encoding.ASCII.GetString(buf, 0, stream.Read(buf, 0, buf.Length)));
+                    var body = "hello " + request.ToString().Split(' ')[1];
+                    var response = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body);
+                    stream.Write(response, 0, response.Length);
+                }
+                catch (Exception)
+                {
+                    // the test reports what did not arrive
+                }
             }) { IsBackground = true }.Start();
             byte[] result = null;
             string error = "none";
             GCore.get().wwwRequest("http://localhost:" + port + "/x", null, null, (b, e) => { result = b; error = e; });
             Frames.Until(() => result != null || error != "none");
+            listener.Stop();
             Assert.Null(error);
             Assert.Equal("hello /x", Encoding.UTF8.GetString(result));
         }
