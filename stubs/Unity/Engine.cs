@@ -60,7 +60,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
     }
 
-    public enum KeyCode { None, Escape, Return, Space }
+    public enum KeyCode { None, Escape }
 
     public static class Input
     {
@@ -111,7 +111,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogError(object message) { Console.WriteLine("ERROR: " + message); }
         public static void LogException(Exception e) { Console.WriteLine("EXCEPTION: " + e); }
     }
 
@@ -160,7 +159,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, bool> parameters = new Dictionary<string, bool>();
         public void SetBool(string name, bool value) { parameters[name] = value; }
-        public bool GetBool(string name) { return parameters.TryGetValue(name, out var v) && v; }
         public void SetTrigger(string name) { parameters[name] = true; }
         public void ResetTrigger(string name) { parameters[name] = false; }
     }
@@ -182,9 +180,9 @@ namespace UnityEngine
 
         internal bool emissionEnabled;
         internal Burst[] bursts;
-        public bool isPlaying { get; private set; }
+        internal bool playing;
         public EmissionModule emission { get { return new EmissionModule { system = this }; } }
-        public void Play() { isPlaying = true; }
+        public void Play() { playing = true; }
     }
 
     public class CanvasGroup : Behaviour

@@ -67,13 +67,9 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 
+    /// <summary>Bundles built by the editor carry no hash here.</summary>
     public struct Hash128
     {
-        readonly string value;
-        public Hash128(string value) { this.value = value; }
-        public static Hash128 Parse(string s) { return new Hash128(s); }
-        public bool isValid { get { return !string.IsNullOrEmpty(value); } }
-        public override string ToString() { return value ?? "00000000000000000000000000000000"; }
     }
 
     public static class Mathf
@@ -107,9 +103,6 @@ namespace UnityEngine
             get { return parent == null ? localPosition : parent.position + localPosition; }
             set { localPosition = parent == null ? value : value - parent.position; }
         }
-
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int i) { return children[i]; }
 
         public void SetParent(Transform p) { SetParent(p, true); }
 

@@ -17,7 +17,6 @@ namespace UnityEngine.Events
         protected readonly List<D> listeners = new List<D>();
         public void AddListener(D call) { listeners.Add(call); }
         public void RemoveListener(D call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         protected D[] calls() { return listeners.ToArray(); }
     }
 
