@@ -31,9 +31,7 @@ namespace UnityEngine
     {
         public static ResourceRequest LoadAsync<T>(string path) where T : Object
         {
-            var r = new ResourceRequest();
-            EngineLoop.frameEnd.Add(() => r.isDone = true);
-            return r;
+            return new ResourceRequest();
         }
 
         public static void UnloadAsset(Object asset) { }
@@ -70,15 +68,12 @@ namespace UnityEngine
                 loaded.Add(full);
                 r.assetBundle = new AssetBundle(full);
             }
-            EngineLoop.frameEnd.Add(() => r.isDone = true);
             return r;
         }
 
         public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] data)
         {
-            var r = new AssetBundleCreateRequest();
-            EngineLoop.frameEnd.Add(() => r.isDone = true);
-            return r;
+            return new AssetBundleCreateRequest();
         }
 
         /// <summary>Only the manifest asset can be read: from the text manifest beside the bundle.</summary>
@@ -87,7 +82,6 @@ namespace UnityEngine
             var r = new AssetBundleRequest();
             if (typeof(T) == typeof(AssetBundleManifest) && File.Exists(path + ".manifest"))
                 r.asset = AssetBundleManifest.parse(File.ReadAllLines(path + ".manifest"));
-            EngineLoop.frameEnd.Add(() => r.isDone = true);
             return r;
         }
 

@@ -342,9 +342,15 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
+    /// <summary>Every request here is done at the end of the frame that made it.</summary>
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone { get; internal set; }
+        internal AsyncOperation()
+        {
+            EngineLoop.frameEnd.Add(() => isDone = true);
+        }
+
+        public bool isDone { get; private set; }
         public float progress { get { return isDone ? 1 : 0; } }
     }
 
@@ -382,9 +388,7 @@ namespace UnityEngine
         {
             if (!scenes.ContainsKey(name)) throw new ArgumentException("Scene not registered: " + name);
             pendingScene = name;
-            var op = new AsyncOperation();
-            frameEnd.Add(() => op.isDone = true);
-            return op;
+            return new AsyncOperation();
         }
 
         /// <summary>Loads a registered scene now, replacing every object not kept on load.</summary>
