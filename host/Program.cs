@@ -46,6 +46,8 @@ namespace Host
                     break;
                 Thread.Sleep(15);
             }
+            // The player ends its process on quit, whatever its threads (the Connector's reader) do.
+            Environment.Exit(0);
         }
     }
 }
