@@ -130,10 +130,9 @@ namespace nlib
                     inConnect = false;
                     onError(ex);
                 });
+                return;
             }
 
-            // The read loop starts even when the hello send threw; the receive then fails and its
-            // catch reports through the same onError a second time.
             beginRead(s, connectionStatus, onError);
         }
 
@@ -245,7 +244,7 @@ namespace nlib
                             int len = buf[0];
                             if (len > 0)
                                 readBytesFromSocket(s, buf, len);
-                            handleMove(len, buf);
+                            handleMove(len, (byte[])buf.Clone());
                             break;
                         default:
                             // An unknown code ends the loop; the catch then reports a connect
@@ -276,8 +275,8 @@ namespace nlib
         }
 
         /// <summary>
-        /// buf is shared with the reader loop, which can overwrite it before the posted callback
-        /// reads the move bytes.
+        /// buf is a copy of the reader's buffer, so later frames cannot overwrite it before the
+        /// posted callback reads the move bytes.
         /// </summary>
         void handleMove(int len, byte[] buf)
         {

@@ -66,11 +66,12 @@ namespace Game.Tests
             public EngineManager engine;
             public string other;
             public bool? first;
+            public bool invalid;
             public Connector connector;
 
             public Player(string name)
             {
-                connector = new Connector(name, e => engine = e, n => other = n, f => first = f, e => { }, () => { }, () => { }, () => { });
+                connector = new Connector(name, e => engine = e, n => other = n, f => first = f, e => { }, () => { }, () => { }, () => invalid = true);
             }
         }
 
@@ -106,6 +107,41 @@ namespace Game.Tests
                 Assert.Equal(mine.getBoardObjects().Select(o => o.type), ben.engine.getPlayer(1).getBoardObjects().Select(o => o.type));
                 anna.connector.disconnect();
                 ben.connector.disconnect();
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void MoveReadTogetherWithTheNextFrameIsReplayedWhole()
+        {
+            TheGame.Start();
+            var server = Server();
+            try
+            {
+                var anna = new Player("anna");
+                Frames.Until(() => anna.engine != null);
+                var ben = new RawClient("ben");
+                ben.JoinWaitingPlayer();
+                bool ready = false;
+                anna.engine.initEngine(() => ready = true);
+                Frames.Until(() => ready);
+                GameBoardChangeSet replayed = null;
+                anna.engine.getPlayer(1).setOnGameBoardChangedListener(set => replayed = set);
+
+                // Ben moves and leaves; the OTHER_DISCONNECT code, 7, is read before the move is
+                // applied. The pair is sent so that cell 7 and its second cell are no swap.
+                var swap = TheGame.LegalSwap(anna.engine.getPlayer(1).getBoardObjects(), 5, 7);
+                int second = swap.Contains(7) ? 7 : swap.First(p => p != 0 && p != 8 && p != 14);
+                ben.Send(9, 2, (byte)(swap[0] + swap[1] - second), (byte)second);
+                ben.Dispose();
+                System.Threading.Thread.Sleep(500);
+                Frames.Until(() => replayed != null || anna.invalid);
+                Assert.False(anna.invalid);
+                Assert.NotEmpty(replayed.getChanges());
+                anna.connector.disconnect();
             }
             finally
             {
