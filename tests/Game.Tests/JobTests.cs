@@ -23,7 +23,7 @@ namespace Game.Tests
             return null;
         }
 
-        static string Output(Action body)
+        internal static string Output(Action body)
         {
             var old = Console.Out;
             var sw = new StringWriter();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -8,6 +9,7 @@ using System.Threading;
 using Device;
 using NativeComm.assets;
 using NativeComm.components.gamelib;
+using NativeComm.components.misc;
 using NativeComm.components.store;
 using nlib;
 using UnityEngine;
@@ -133,6 +135,37 @@ namespace Game.Tests
             Assert.True(rate);
             Assert.False(network);
             Assert.False(core.isFBBackendAvailable());
+
+            // A login answered before any listener is kept for the first one.
+            string output = JobTests.Output(() =>
+            {
+                core.getMisc().fbLogin(false, false);
+                Frames.Run(0.3f);
+            });
+            Assert.DoesNotContain("EXCEPTION", output);
+            FBLoginData login = null;
+            core.getMisc().addFBLoginCB(d => login = d);
+            Assert.False(login.isLoginOK());
+        }
+
+        [Fact]
+        public void DisplayRefreshRateIsReadWithAPeriodWhateverTheCulture()
+        {
+            var old = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                var info = new ConnectedDisplayInfo(new Dictionary<string, object> {
+                    { "w", 1920L }, { "h", 1080L }, { "r", "59.94" }, { "m", "maker" }, { "d", "device" }, { "mo", "model" } });
+                Assert.Equal(59.94f, info.refreshRate);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = old;
+            }
         }
 
         [Fact]
@@ -201,6 +234,15 @@ namespace Game.Tests
             Assert.Equal("scene", scene.name);
             Assert.Null(level);
             Assert.NotNull(levelError);
+
+            // Unloading a bundle skipped by the ignore list leaves its dependency to whoever
+            // loaded it.
+            manager.unload("scene");
+            bool commonDone = false, skippedDone = false;
+            manager.load("common", null, p => { }, (b, e) => commonDone = true);
+            manager.load("scene", new List<string> { "scene" }, p => { }, (b, e) => skippedDone = true);
+            Frames.Until(() => commonDone && skippedDone);
+            manager.unload("scene");
         }
 
         [Fact]

@@ -25,6 +25,7 @@ namespace NativeComm.assets {
     private string onDemandPath;
     private bool noProgressReport;
     private bool isNoneLoaded;
+    private bool dependenciesRequested;
 
     public AssetBundleInfo(AssetBundleLoader bundleLoader, AssetBundleMeta meta, AssetBundleManifestInfo manifestInfo) {
       this.bundleLoader = bundleLoader;
@@ -65,9 +66,10 @@ namespace NativeComm.assets {
       isNoneLoaded = false;
 
 
-      // Unloading releases this bundle's hold on each of its dependencies, which may cascade.
+      // Unloading releases this bundle's hold on each of its dependencies, which may cascade. A
+      // bundle skipped by the ignore list never asked for them.
       string[] dependencies = manifestInfo.getDependencies(meta);
-      if (dependencies != null) {
+      if (dependencies != null && dependenciesRequested) {
         foreach (string dd in dependencies) {
           AssetBundleMeta d = new AssetBundleMeta(dd);
           bundleLoader.unload(d.name, this, false);        
@@ -166,6 +168,7 @@ namespace NativeComm.assets {
                 AssetBundleProgress progress, List<string> ignoreDependencyBundles) {
       // { state, totalDeps}; Not a class to avoid garbage collection
       int[] state = new int[] {0, deps.Length}; 
+      dependenciesRequested = true;
 
       foreach (string dd in deps) {
         AssetBundleMeta d = new AssetBundleMeta(dd);

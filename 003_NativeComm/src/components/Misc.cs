@@ -642,10 +642,12 @@ namespace NativeComm.components
         private void onFBInitLogin(bool status, Dictionary<string, object> data)
         {
             // Every login report, including failures, replaces the cached state and goes to all
-            // registered listeners in order.
+            // registered listeners in order; with none yet, addFBLoginCB replays it.
             lastFBLoginData = new FBLoginData(status, data);
-            foreach (Action<FBLoginData> cb in fbLoginCB) {
-                cb(lastFBLoginData);
+            if (fbLoginCB != null) {
+                foreach (Action<FBLoginData> cb in fbLoginCB) {
+                    cb(lastFBLoginData);
+                }
             }
         }
 

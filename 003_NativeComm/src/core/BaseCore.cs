@@ -259,7 +259,7 @@ namespace NativeComm.core {
         /// </summary>
         protected CloudStorage2 initCloudStorage(string name, String pass, bool useTransactionsLog, List<BaseStorageProvider> providers = null, bool isLegacyRW = false) {
             CloudStorage2 st;
-            if (this.cloudEncStorage.ContainsKey(name)) {
+            if (this.encStorage.ContainsKey(name)) {
                 throw new Exception ("Cloud Storage already exists: " + name);
             }
 
@@ -849,7 +849,7 @@ namespace NativeComm.core {
                 if (error == null) {
                     initialSceneLoaderProgress = null;
                     callCoreInitAfterInitialSceneLoad();
-                } else initialSceneLoaderProgress(-1, error);
+                } else if (initialSceneLoaderProgress != null) initialSceneLoaderProgress(-1, error);
             });
         }
 

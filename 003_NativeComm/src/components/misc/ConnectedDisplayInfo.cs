@@ -11,8 +11,8 @@ namespace NativeComm.components.misc  {
     public readonly string device;
 
     /// <summary>
-    /// Width and height may arrive as int or long. The refresh rate comes as a string and is parsed
-    /// with the current culture, so the decimal separator matters.
+    /// Width and height may arrive as int or long. The refresh rate comes as a string with a
+    /// period as its decimal separator, whatever the device's culture.
     /// </summary>
     public ConnectedDisplayInfo(Dictionary<string, object> data) {
       object o = data["w"];
@@ -20,7 +20,7 @@ namespace NativeComm.components.misc  {
       o = data["h"];
       height = (o is int) ? (int) o : Convert.ToInt32((long) o);
       o = data["r"];
-      refreshRate = float.Parse((string) o);
+      refreshRate = float.Parse((string) o, System.Globalization.CultureInfo.InvariantCulture);
       manufacturer = (string) data["m"];
       device = (string) data["d"];
       model = (string) data["mo"];
