@@ -525,9 +525,8 @@ namespace BubbleEngine
             }
             int group = obj.getGroup();
             foreach (GameBoardObjectInternal _obj in board) {
-                // Group numbers are counted separately per type, so a different-type cell with the
-                // same number also matches here.
-                if (_obj.getGroup() == group) {
+                // Group numbers are counted separately per type, so the type must match too.
+                if (_obj.getGroup() == group && _obj.type == obj.type) {
                     if (_obj.powerWasActivated || _obj.wasPartOfPowerActivatedGroup) {
                         return true;
                     }
@@ -1001,9 +1000,6 @@ namespace BubbleEngine
                             if (nextObject != null && nextObject.type == curObject.type) {
                                 return true;
                             }
-                            // This skips the next column after a matched pair. It misses nothing,
-                            // because that pair was just checked for a run of three.
-                            ++col;
                         }
                     }
                 }

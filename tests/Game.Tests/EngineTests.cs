@@ -189,7 +189,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void BoardWithoutMovesIsReshuffled()
+        public void BoardWithoutMovesOrWithAReadyRunIsReshuffled()
         {
             var b = Make(NoMoves);
             var before = Types(b.getBoardObjects());
@@ -201,6 +201,14 @@ namespace Game.Tests
             Assert.NotEqual(before, Types(after));
             Assert.Equal(before.OrderBy(t => t), Types(after).OrderBy(t => t));
             Assert.NotNull(TheGame.LegalSwap(after, 5, 7));
+
+            // A red pair in row 0 whose second cell starts a red column of three: a ready-made run.
+            var run = Make("YWRGBYW", "GBYWRGB", "WRGBYWR", "BRWRGBY", "RRBYWRG");
+            before = Types(run.getBoardObjects());
+            done = false;
+            run.initBoard(() => done = true);
+            Frames.Until(() => done);
+            Assert.NotEqual(before, Types(run.getBoardObjects()));
         }
 
         [Fact]
