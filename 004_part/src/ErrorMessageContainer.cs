@@ -37,6 +37,9 @@ public class ErrorMessageContainer : MonoBehaviour
         
         canvasGroup.DOFade(1, .3f).OnComplete(() =>
         {
+            // An earlier message's fade may have completed and started its hide meanwhile.
+            if (messageHideCoroutine != null)
+                StopCoroutine(messageHideCoroutine);
             messageHideCoroutine = StartCoroutine(HideMessage());
         });
     }

@@ -50,6 +50,7 @@ public class Fighter : MonoBehaviour
     
     [NonSerialized] private Coroutine gameOverCoroutine;
     [NonSerialized] private Coroutine resetOverCoroutine;
+    [NonSerialized] private Tween returnTween;
 
     private void Start()
     {
@@ -109,6 +110,8 @@ public class Fighter : MonoBehaviour
     
     public void AttackWithEnemy(Fighter enemy,int points)
     {
+        // A return still under way would end this attack when it completes, so it stops here.
+        returnTween?.Kill();
         this.enemy = enemy;
         // Keeps the first start position across chained attacks, so a second attack before
         // returning does not overwrite it.
@@ -166,7 +169,7 @@ public class Fighter : MonoBehaviour
         }
         
         TriggerRunning();
-        transform.DOMove(awakePos, animData.MoveAnimDuration)
+        returnTween = transform.DOMove(awakePos, animData.MoveAnimDuration)
             .OnComplete(() =>
             {
                 ResetTriggerRunning();

@@ -127,6 +127,15 @@ namespace DG.Tweening
         }
     }
 
+    public static class TweenExtensions
+    {
+        /// <summary>Stops the tween where it is; it does not complete.</summary>
+        public static void Kill(this Tween t)
+        {
+            t.completed = true;
+        }
+    }
+
     public static class TweenSettingsExtensions
     {
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween

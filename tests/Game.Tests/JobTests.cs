@@ -94,6 +94,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void FighterAttackingAgainOnItsWayBackStillReturnsHome()
+        {
+            TheGame.Start();
+            Commands.Run("click single");
+            Frames.Until(() => TheGame.Screen == "GameplayScreen");
+            Fighter left = null, right = null;
+            foreach (var f in EngineLoop.findAll<Fighter>())
+            {
+                if (f.name == "LeftFighter") left = f;
+                if (f.name == "RightFighter") right = f;
+            }
+            var home = left.transform.position;
+            left.AttackWithEnemy(right, 5);
+            Frames.Run(0.5f);
+            EventsController.TriggerOnAttackEndEvent();
+            Frames.Run(0.1f);
+            left.AttackWithEnemy(right, 5);
+            Frames.Run(0.5f);
+            EventsController.TriggerOnAttackEndEvent();
+            Frames.Run(0.5f);
+            Assert.True(left.transform.position == home);
+        }
+
+        [Fact]
         public void EscapeQuitsOnConnectLeavesPlayAndGameOver()
         {
             TheGame.Start();
