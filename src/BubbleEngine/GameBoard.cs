@@ -707,25 +707,25 @@ namespace BubbleEngine
             board[replacePos] = newObject;
             newObject.setPos(replacePos);
 
-            bool success2 = false;
+            bool madeRun = false;
             // All four checks run without stopping early, so every new run gets highlighted, not
             // just the first one found.
             if (highlightHorizontal(newObject)) {
-                success2 = true;
+                madeRun = true;
             }
             if (highlightVertical(newObject)) {
-                success2 = true;
+                madeRun = true;
             }
             if (highlightHorizontal(replaceObject)) {
-                success2 = true;
+                madeRun = true;
             }
             if (highlightVertical(replaceObject)) {
-                success2 = true;
+                madeRun = true;
             }
             // if 3 or more object with same type found - replacePos is success
             // and we need to recalculate object surroundings
             // else swaping take back
-            if (success2) {
+            if (madeRun) {
                 // Highlighted cells lose their move flags after setPositions, so a run that is
                 // waiting to clear cannot be swapped again.
                 setPositions();
@@ -1099,19 +1099,19 @@ namespace BubbleEngine
 
                         // COL part
 
-                        GameBoardObjectInternal nextObject1 = getNextColObject(pos);
-                        if (nextObject1 != null && nextObject1.isPlayable()) {
-                            GameBoardObjectInternal nextNextObject = getNextColObject(nextObject1.getPos());
+                        GameBoardObjectInternal nextColObject = getNextColObject(pos);
+                        if (nextColObject != null && nextColObject.isPlayable()) {
+                            GameBoardObjectInternal nextNextObject = getNextColObject(nextColObject.getPos());
                             if (nextNextObject != null && nextNextObject.isPlayable()) {
-                                if (nextObject1.type != curObject.type) {
+                                if (nextColObject.type != curObject.type) {
                                     if (nextNextObject.type == curObject.type) {
-                                        if (!nextObject1.isLocked() && !nextObject1.isHighlighted()) {
-                                            GameBoardObjectInternal topOrDown = getNextRowObject(nextObject1.getPos());
+                                        if (!nextColObject.isLocked() && !nextColObject.isHighlighted()) {
+                                            GameBoardObjectInternal topOrDown = getNextRowObject(nextColObject.getPos());
                                             if (topOrDown != null && topOrDown.type == curObject.type
                                                 && !topOrDown.isLocked() && !topOrDown.isHighlighted()) {
                                                 return true;
                                             }
-                                            topOrDown = getPrevRowObject(nextObject1.getPos());
+                                            topOrDown = getPrevRowObject(nextColObject.getPos());
                                             if (topOrDown != null && topOrDown.type == curObject.type
                                                 && !topOrDown.isLocked() && !topOrDown.isHighlighted()) {
                                                 return true;
@@ -1125,7 +1125,7 @@ namespace BubbleEngine
                                     } else {
                                         if (!curObject.isHighlighted() && !curObject.isLocked()) {
                                             GameBoardObjectInternal top = getNextRowObject(curObject.getPos());
-                                            GameBoardObjectInternal next = getNextRowObject(nextObject1.getPos());
+                                            GameBoardObjectInternal next = getNextRowObject(nextColObject.getPos());
                                             GameBoardObjectInternal nextNext = getNextRowObject(nextNextObject.getPos());
                                             if (next != null && nextNext != null &&
                                                 next.type == curObject.type && nextNext.type == curObject.type &&
@@ -1134,7 +1134,7 @@ namespace BubbleEngine
                                                 return true;
                                             }
                                             GameBoardObjectInternal down = getPrevRowObject(curObject.getPos());
-                                            GameBoardObjectInternal prev = getPrevRowObject(nextObject1.getPos());
+                                            GameBoardObjectInternal prev = getPrevRowObject(nextColObject.getPos());
                                             GameBoardObjectInternal prevPrev = getPrevRowObject(nextNextObject.getPos());
                                             if (prev != null && prevPrev != null &&
                                                 prev.type == curObject.type && prevPrev.type == curObject.type &&
@@ -1149,17 +1149,17 @@ namespace BubbleEngine
                                         && !nextNextObject.isHighlighted()) {
                                         GameBoardObjectInternal top = getNextRowObject(nextNextObject.getPos());
                                         if (top != null && checkMoreMovesNext(curObject.type, top,
-                                            getNextColObject(top.getPos()), curObject.hasUp(), nextObject1.hasUp())) {
+                                            getNextColObject(top.getPos()), curObject.hasUp(), nextColObject.hasUp())) {
                                             return true;
                                         }
                                         GameBoardObjectInternal down = getPrevRowObject(nextNextObject.getPos());
                                         if (down != null && checkMoreMovesNext(curObject.type, down,
-                                            getNextColObject(down.getPos()), curObject.hasDown(), nextObject1.hasDown())) {
+                                            getNextColObject(down.getPos()), curObject.hasDown(), nextColObject.hasDown())) {
                                             return true;
                                         }
                                         GameBoardObjectInternal next = getNextColObject(nextNextObject.getPos());
                                         if (next != null && checkMoreMovesNext(curObject.type, next,
-                                            getNextColObject(next.getPos()), true, nextObject1.hasRight())) {
+                                            getNextColObject(next.getPos()), true, nextColObject.hasRight())) {
                                             return true;
                                         }
                                     }
@@ -1177,10 +1177,10 @@ namespace BubbleEngine
         /// members allow the move in that direction.
         /// </summary>
         private bool checkMoreMovesNext(GameBoardObjectType type,
-            GameBoardObjectInternal obj, GameBoardObjectInternal nextObj, bool o1CanGoNext, bool o2CanHoNext)
+            GameBoardObjectInternal obj, GameBoardObjectInternal nextObj, bool o1CanGoNext, bool o2CanGoNext)
         {
             if (obj.type == type && (!obj.isLocked() && !obj.isHighlighted() || (
-                nextObj != null && nextObj.type == type && o1CanGoNext && o2CanHoNext))) {
+                nextObj != null && nextObj.type == type && o1CanGoNext && o2CanGoNext))) {
                 return true;
             }
             return false;
