@@ -551,11 +551,11 @@ namespace NativeComm.components
         {
             // Only the presence of these keys matters, not their values. Null data means none of
             // the three features is present.
-            bool supportsTelephony = data != null && data.ContainsKey("w");
-            bool supportsGps = data != null && data.ContainsKey("f");
-            bool supportsNfc = data != null && data.ContainsKey("d");
+            bool isWatch = data != null && data.ContainsKey("w");
+            bool hasFacebook = data != null && data.ContainsKey("f");
+            bool facebookIsDiverted = data != null && data.ContainsKey("d");
             Action<PlatformCapabilities> callback = getCallback<Action<PlatformCapabilities>>(reqId);
-            callback(new PlatformCapabilities((arg1 == 1), supportsTelephony, (arg2 == 1), supportsGps, supportsNfc));
+            callback(new PlatformCapabilities((arg1 == 1), isWatch, (arg2 == 1), hasFacebook, facebookIsDiverted));
         }
 
         private void onGetPackageVersion(Dictionary<string, object> data, int reqId)
@@ -603,16 +603,16 @@ namespace NativeComm.components
             }
 
             object val = null;
-            string path = null;
+            string error = null;
             if (data != null) {
                 // The "e" value ends up in the second callback argument and the "p" value in the
                 // first. A missing key yields null, and null data gives both as null.
                 data.TryGetValue("e", out val); // error
-                path = (string)val;
+                error = (string)val;
                 data.TryGetValue("p", out val); // path
             }
-            Action<string, string> cb2 = getCallback<Action<string, string>>(reqId);
-            cb2((string)val, path);
+            Action<string, string> onFinished = getCallback<Action<string, string>>(reqId);
+            onFinished((string)val, error);
         }
 
         private void onFBCommand(int reqId, int command, int arg, Dictionary<string, object> data)
@@ -700,8 +700,8 @@ namespace NativeComm.components
             // throws. An unconsumed earlier list is replaced, not merged.
             List<object> reqsListObj = (List<object>)data["l"];
             List<FBRequestData> reqsList = new List<FBRequestData>(reqsListObj.Count);
-            foreach (object requebstObj in reqsListObj) {
-                reqsList.Add(new FBRequestData((Dictionary<string, object>)requebstObj));
+            foreach (object requestObj in reqsListObj) {
+                reqsList.Add(new FBRequestData((Dictionary<string, object>)requestObj));
             }
 
             if (fbReqDataCB != null) {

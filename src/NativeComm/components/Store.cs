@@ -170,9 +170,9 @@ namespace NativeComm.components {
       }
     }
 
-    void onGetProduct(int reqId, int type, Dictionary<string, object> data) {
+    void onGetProduct(int reqId, int status, Dictionary<string, object> data) {
       // arg1 equal to 1 means success. Any other value calls the error callback.
-      if (type == 1) { // Read data
+      if (status == 1) { // Read data
         System.Action<StoreProduct> onSuccess = getCallback<System.Action<StoreProduct>>(reqId, CB_SUCCESS);
         onSuccess(new StoreProduct(data));
       } else { // Error
@@ -205,9 +205,9 @@ namespace NativeComm.components {
     /// <summary>
     /// Products offered outside the app are dropped when no callback was given to initListener.
     /// </summary>
-    void onOutProduct(Dictionary<string, object> onOutProduct) {
+    void onOutProduct(Dictionary<string, object> data) {
       if (onOutProductCB != null) {
-        onOutProductCB(new StoreProduct(onOutProduct));
+        onOutProductCB(new StoreProduct(data));
       }
     }
   }
