@@ -308,7 +308,7 @@ namespace NativeComm.core {
                         getMisc().getPackageVersion((v) => {
                             if (v != null) {
                                 rateVersion = v;
-                                String lastRatedVersion = (String) stor.get (PREF_RATED_V, (object) null);
+                                String lastRatedVersion = (String) stor.get (PREF_RATED_V, null);
                                 if (v != lastRatedVersion) {
                                     // not rated for this version (or app is new)
                                     rateAvailable = true;
@@ -332,8 +332,8 @@ namespace NativeComm.core {
         /// gives true.
         /// </summary>
         void checkOneTimeRateAvailable(Action<bool> cb, Storage2 stor) {
-            long nowTicks = stor.get (PREF_RATED_T, 0L);
-            if (nowTicks == 0 || (DateTime.Now - DateTime.FromBinary (nowTicks)).TotalDays >= RATE_MIN_TIME_DAYS) {
+            long ratedTicks = stor.get (PREF_RATED_T, 0L);
+            if (ratedTicks == 0 || (DateTime.Now - DateTime.FromBinary (ratedTicks)).TotalDays >= RATE_MIN_TIME_DAYS) {
                 rateAvailable = true;
             } else {
                 rateAvailable = false;

@@ -158,9 +158,9 @@ namespace NativeComm.storage2
         {
             // The same user set again after the first call changes no data, and it drops any
             // queued switch to a different user.
-            var changeScene = isSameUser(currentUser, uInfo?.id) && hasInitialUserSet;
+            var isSameUserAgain = isSameUser(currentUser, uInfo?.id) && hasInitialUserSet;
             
-            if(changeScene)
+            if(isSameUserAgain)
             {
                 newUser = null;
                 newUserSet = false;
@@ -308,13 +308,13 @@ namespace NativeComm.storage2
             {
                 if(p.isAvailable())
                 {
-                    var sd2 = (string) null;
+                    string providerData = null;
 
                     if(doEncrypt && pass != null)
                     {
                         try
                         {
-                            sd2 = Crypt.encrypt(sData, getPassword(p.getCryptUser(), pass, true));
+                            providerData = Crypt.encrypt(sData, getPassword(p.getCryptUser(), pass, true));
                         }
                         catch(Exception)
                         {
@@ -322,12 +322,12 @@ namespace NativeComm.storage2
                     }
                     else
                     {
-                        sd2 = sData;
+                        providerData = sData;
                     }
                     
                     // Skips providers that already hold the same string, so unchanged data is not
                     // rewritten.
-                    if(sd2 != null && sd2 != p.getData())
+                    if(providerData != null && providerData != p.getData())
                     {
                         ThreadBehaviour.run(() =>
                         {
@@ -335,7 +335,7 @@ namespace NativeComm.storage2
                             // started since encryption, and the provider may have gone.
                             if(p.isAvailable() && !hasWrongCommitIndex(commitIndex))
                             {
-                                p.setNewData(uInfo, sd2);
+                                p.setNewData(uInfo, providerData);
                             }
                         });
                     }
@@ -471,7 +471,7 @@ namespace NativeComm.storage2
                 
                 // Even a normal load is run through the conflict path, so it is decrypted and
                 // merged like a conflict.
-                onConflict(new ConflictData((object) sData, decryptUser), false, userId);
+                onConflict(new ConflictData(sData, decryptUser), false, userId);
             }
             else
             {

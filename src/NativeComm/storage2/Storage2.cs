@@ -74,19 +74,19 @@ namespace NativeComm.storage2
 
         public int get(string key, int defValue)
         {
-            object v = get(key, (object) null);
+            object v = get(key, null);
             return v == null ? defValue : toInt(v);
         }
 
         public long get(string key, long defValue)
         {
-            object v = get(key, (object) null);
+            object v = get(key, null);
             return v == null ? defValue : Convert.ToInt64(v);
         }
 
         public bool get(string key, bool defValue)
         {
-            object v = get(key, (object) null);
+            object v = get(key, null);
             return v == null ? defValue : (bool) v;
         }
 
