@@ -196,11 +196,11 @@ namespace NativeComm.assets {
     private void loadBundle() {
       // Deploy types: "w" is web, "d" is on demand, "n" is none (counted as loaded with no
       // bundle), and anything else is local.
-      if (meta.deployType == "w") {
+      if (meta.deployType == AssetBundleMeta.LOAD_TYPE_WEB) {
         loadBundleWeb();
-      } else if (meta.deployType == "d") {
+      } else if (meta.deployType == AssetBundleMeta.LOAD_TYPE_DEMAND) {
         loadBundleOnDemand();
-      } else if (meta.deployType == "n") {
+      } else if (meta.deployType == AssetBundleMeta.LOAD_TYPE_NONE) {
         isNoneLoaded = true;
         setFinished(null, null);
       } else {
@@ -257,7 +257,7 @@ namespace NativeComm.assets {
     private void loadBundleOnDemand() {
       // The resource is already loaded, so its stored path is reused.
       if (mustUnloadOnDemandResource) {  // It was already loaded, don't call the onDemandAsset request again
-        loadOnDemand2(onDemandPath);
+        loadOnDemandBundle(onDemandPath);
         return;
       }
       getLoader().getCore().getMisc().loadOnDemandAsset(getOnDemandTag(), meta.isPatch, (int progress) => {
@@ -266,14 +266,14 @@ namespace NativeComm.assets {
         if (path != null) {
           mustUnloadOnDemandResource = true;
           this.onDemandPath = path;
-          loadOnDemand2(path);
+          loadOnDemandBundle(path);
         } else { // Finish with error
           setFinished(null, new System.Exception("Could not load resource. " + error));
         }
       });
     }
 
-    private void loadOnDemand2(string path) {
+    private void loadOnDemandBundle(string path) {
       NComm.Platform platform = getPlatform();
       if (platform == NComm.Platform.iOS) {
         path = "res://" + path;
@@ -345,7 +345,7 @@ namespace NativeComm.assets {
     }
 
     protected string getStreamingAssetsABPath() {
-      return UnityEngine.Application.streamingAssetsPath + "/ab_data";
+      return UnityEngine.Application.streamingAssetsPath + "/" + AssetBundleMeta.AB_DATA_PATH_NAME;
     }
 
     protected NComm.Platform getPlatform() {

@@ -18,7 +18,7 @@ namespace NativeComm.assets
         private WWW wwwManifestMetaReq;
         private ResourceRequest bundleReq;
         private ResourceRequest manifestMetaReq;
-        private AssetBundleCreateRequest bundleReq2;
+        private AssetBundleCreateRequest bundleCreateReq;
         private AssetBundle tmpBundle;
         private AssetBundleRequest manifestReq;
         private AssetBundleManifest manifest;
@@ -90,11 +90,11 @@ namespace NativeComm.assets
             // disk. Other platforms load its bytes from a Resources text asset.
             if (getPlatform() == Platform.Other)
             {
-                bundleReq2 = AssetBundle.LoadFromFileAsync(getGeneratedManifestBundlePath());
+                bundleCreateReq = AssetBundle.LoadFromFileAsync(getGeneratedManifestBundlePath());
             }
             else
             {
-                bundleReq = Resources.LoadAsync<TextAsset>("ab_manifest");
+                bundleReq = Resources.LoadAsync<TextAsset>(AssetBundleMeta.MANIFEST_NAME);
             }
         }
         /// <summary>
@@ -133,7 +133,7 @@ namespace NativeComm.assets
                             Dictionary<string, object> d = (Dictionary<string, object>)JSON.Instance.Parse(data);
                             parseManifestMeta(d);
                             // The manifest load starts before queueing, so checkLoad finds
-                            // bundleReq or bundleReq2 already set.
+                            // bundleReq or bundleCreateReq already set.
                             startManifestLoad();
                             addToQueue();
                         }
@@ -145,7 +145,7 @@ namespace NativeComm.assets
                 
                     break;
                 default:
-                    manifestMetaReq = Resources.LoadAsync<TextAsset>("ab_manifest_meta");
+                    manifestMetaReq = Resources.LoadAsync<TextAsset>(AssetBundleMeta.MANIFEST_META_NAME);
                     addToQueue();
                     break;
             }
@@ -277,7 +277,7 @@ namespace NativeComm.assets
                 }
                 else
                 {
-                    bundleReq2 = AssetBundle.LoadFromMemoryAsync(textAsset.bytes);
+                    bundleCreateReq = AssetBundle.LoadFromMemoryAsync(textAsset.bytes);
                     // The bytes were already handed to LoadFromMemoryAsync, so the source asset is
                     // released right away.
                     Resources.UnloadAsset(textAsset);
@@ -285,15 +285,15 @@ namespace NativeComm.assets
                 }
             }
 
-            if (bundleReq2 != null)
+            if (bundleCreateReq != null)
             {
-                if (!bundleReq2.isDone)
+                if (!bundleCreateReq.isDone)
                 {
                     return false;
                 }
 
-                tmpBundle = bundleReq2.assetBundle;
-                bundleReq2 = null;
+                tmpBundle = bundleCreateReq.assetBundle;
+                bundleCreateReq = null;
 
                 if (tmpBundle == null)
                 {
