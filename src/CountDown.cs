@@ -36,7 +36,7 @@ public class CountDown : MonoBehaviour
 
             if (timeLeft >= 0)
             {
-                timerImageTransform.localScale = new Vector3(timeLeft / (float)currentTimerTime, 1, 1);
+                timerImageTransform.localScale = new Vector3(timeLeft / currentTimerTime, 1, 1);
             }
             else
             {

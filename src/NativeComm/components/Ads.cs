@@ -121,7 +121,7 @@ public class Ads : BaseComp
 
 		case R_REWARD_ADS_AVAILABLE:
 			// The stored callback is removed when read, so each reqId is answered at most once.
-			var cb = getCallback<Action<bool>>(reqId, 0);
+			var cb = getCallback<Action<bool>>(reqId, CB_SUCCESS);
 			cb(arg1 == 1);
 			break;
 		}

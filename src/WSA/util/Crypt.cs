@@ -25,7 +25,7 @@ namespace WSA.util {
         public static string Encrypt(string plainText, string passPhrase)
         {
             byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainText);
-            byte[] keyBytes = new Rfc2898DeriveBytes(passPhrase, SALT).GetBytes(256 / 8);
+            byte[] keyBytes = new Rfc2898DeriveBytes(passPhrase, SALT).GetBytes(keysize / 8);
 
             using (var symmetricKey = new AesManaged())
             {
@@ -52,7 +52,7 @@ namespace WSA.util {
         public static string Decrypt(string cipherText, string passPhrase)
         {
             byte[] cipherTextBytes = Convert.FromBase64String(cipherText);
-            byte[] keyBytes = new Rfc2898DeriveBytes(passPhrase, SALT).GetBytes(256 / 8);
+            byte[] keyBytes = new Rfc2898DeriveBytes(passPhrase, SALT).GetBytes(keysize / 8);
             using (var symmetricKey = new AesManaged())
             {
                 using (ICryptoTransform decryptor = symmetricKey.CreateDecryptor(keyBytes, initVectorBytes))

@@ -25,7 +25,7 @@ namespace NativeComm.components.gamelib {
     /// </summary>
     public Achievement(Dictionary<string, object> d) {
       id = (string) d["i"];
-      progress = d["p"] is long ? (int) Convert.ToInt32((long) d["p"]) : (int) d["p"];
+      progress = d["p"] is long ? Convert.ToInt32((long) d["p"]) : (int) d["p"];
       // Only the presence of the "s" key counts, not its value.
       if (d.ContainsKey("s")) {
         isSecret = true;

@@ -27,7 +27,7 @@ namespace NativeComm.components.gamelib {
         } else if (oValue is int) {
           percent = Convert.ToDouble((int) oValue);  
         } else if (oValue is long) {
-          percent = percent = Convert.ToDouble((long) oValue);  
+          percent = Convert.ToDouble((long) oValue);  
         } else {
           percent = 0d;  
         }
