@@ -104,13 +104,13 @@ public class GameController : MonoBehaviour
             // begin.
             Vector3 tempPosition = currentObj.transform.position;
 
-            Sequence mySequence = DOTween.Sequence();
+            Sequence swapSequence = DOTween.Sequence();
 
-            mySequence.Append(currentObj.transform.DOMove(swapObj.transform.position, 0.3f));
+            swapSequence.Append(currentObj.transform.DOMove(swapObj.transform.position, 0.3f));
             // Insert at 0 runs both moves in parallel, so the whole swap takes 0.3 s rather than
             // 0.6 s.
-            mySequence.Insert(0, swapObj.transform.DOMove(tempPosition, 0.3f));
-            mySequence.OnComplete(delegate ()
+            swapSequence.Insert(0, swapObj.transform.DOMove(tempPosition, 0.3f));
+            swapSequence.OnComplete(delegate ()
             {
 
                 // An illegal swap replays the same swap from the new positions, which moves the
@@ -119,11 +119,11 @@ public class GameController : MonoBehaviour
                 {
                     tempPosition = currentObj.transform.position;
 
-                    Sequence mySequence2 = DOTween.Sequence();
+                    Sequence swapBackSequence = DOTween.Sequence();
 
-                    mySequence2.Append(currentObj.transform.DOMove(swapObj.transform.position, 0.3f));
-                    mySequence2.Insert(0, swapObj.transform.DOMove(tempPosition, 0.3f));
-                    mySequence2.OnComplete(delegate ()
+                    swapBackSequence.Append(currentObj.transform.DOMove(swapObj.transform.position, 0.3f));
+                    swapBackSequence.Insert(0, swapObj.transform.DOMove(tempPosition, 0.3f));
+                    swapBackSequence.OnComplete(delegate ()
                     {
                         boardData.InputStopped = false;
                     });
