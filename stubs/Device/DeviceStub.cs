@@ -10,17 +10,16 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using NativeComm;
+using NativeComm.components;
 using NativeComm.util;
 using UnityEngine;
+using static NativeComm.NComm;
 
 namespace Device
 {
     public class DeviceStub
     {
-        // Component ids, as NComm numbers them
-        const int GAMELIB = 1, ADS = 2, STORE = 3, MISC = 4, SOCIAL = 5, NETWORK = 6;
-
-        const int LOGIN_SIGNED = 1, LOGIN_NOT_SIGNED = 2, LOGIN_USER_INITIATED = 2;
+        const int LOGIN_USER_INITIATED = 2;
 
         /// <summary>Set by tests only: what game services report at the next start.</summary>
         public static bool gameServicesAvailable = true;
@@ -215,7 +214,7 @@ namespace Device
         void loginStatus(int flags)
         {
             var d = new Dictionary<string, object> { { "u", player() } };
-            reply(GAMELIB, 3, 0, !gameServicesAvailable ? 3 : signedIn ? LOGIN_SIGNED : LOGIN_NOT_SIGNED, flags, d);
+            reply(GAMELIB, 3, 0, !gameServicesAvailable ? GameLib.LOGIN_STATUS_ERROR : signedIn ? GameLib.LOGIN_STATUS_SIGNED : GameLib.LOGIN_STATUS_NOT_SIGNED, flags, d);
         }
 
         List<object> achievementList()
