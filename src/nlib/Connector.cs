@@ -36,7 +36,7 @@ namespace nlib
         const int COMM_MOVE = 9;
         const int COMM_GAME_OVER = 10;
 
-        volatile Socket connector;
+        volatile Socket socket;
         volatile bool inConnect;
 
         readonly byte[] playerName;
@@ -82,7 +82,7 @@ namespace nlib
         
         public void sendGameOver()
         {
-            sendData(connector, new byte[] { COMM_GAME_OVER });
+            sendData(socket, new byte[] { COMM_GAME_OVER });
             disconnect(false);
         }
 
@@ -184,7 +184,7 @@ namespace nlib
                             if (!connectionStatusSentOk)
                             {
                                 onError = null;
-                                connector = s;
+                                socket = s;
                                 connectionStatusSentOk = true;
                                 ThreadBehaviour.run(() => connectionStatus(CONNECTION_OK));
                             }
@@ -216,7 +216,7 @@ namespace nlib
                                     if (!connectionStatusSentOk)
                                     {
 										onError = null;
-                                        connector = s;
+                                        socket = s;
                                         connectionStatusSentOk = true;
                                         ThreadBehaviour.run(() => connectionStatus(CONNECTION_OK));
                                     }
@@ -260,9 +260,9 @@ namespace nlib
                 inConnect = false;
                 if (onError != null)
                     ThreadBehaviour.run(() => onError(ex));
-                else if (connector != null)
+                else if (socket != null)
                 {
-                    connector = null;
+                    socket = null;
                     ThreadBehaviour.run(() => connectionStatus(CONNECTION_DISCONNECTED));
                 }
             }
@@ -350,21 +350,20 @@ namespace nlib
                 for (int i = 0; i < len; i++)
                     buf[i + 2] = moves[i];
             }
-            sendData(connector, buf);
+            sendData(socket, buf);
         }
 
         static void sendDataInternal(Socket s, byte[] data, int len)
         {
             if (!s.Connected)
                 return;
-            // offset is the number of bytes still unsent; the loop keeps going until Send has
-            // pushed all len bytes.
-            int offset = len, sent = 0;
+            // The loop keeps going until Send has pushed all len bytes.
+            int remaining = len, sent = 0;
             do
             {
-                sent = s.Send(data, len - offset, offset, SocketFlags.None);
-                offset -= sent;
-            } while (offset > 0);
+                sent = s.Send(data, len - remaining, remaining, SocketFlags.None);
+                remaining -= sent;
+            } while (remaining > 0);
         }
 
         protected static void sendData(Socket s, byte[] data, int len)
@@ -407,10 +406,10 @@ namespace nlib
         {
             // Taking the field first and clearing it means a repeated call returns early and does
             // nothing.
-            var c = connector;
+            var c = socket;
             if (c == null)
                 return;
-            connector = null;
+            socket = null;
             try
             {
                 // Errors while sending the disconnect or shutting down are swallowed, so Close
