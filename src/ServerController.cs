@@ -12,7 +12,7 @@ public class ServerController : MonoBehaviour
 
     public static ServerController Instance { get; protected set; }
 
-    private Connector c;
+    private Connector connector;
 
     private void Awake()
     {
@@ -32,7 +32,7 @@ public class ServerController : MonoBehaviour
         Debug.Log("ON START CONNECTION");
         // Every failure callback below reports a message and returns to the connect screen. Only
         // the other-player-disconnected case also stops the timer.
-        c = new Connector(boardStats.currentPlayer.Username,
+        connector = new Connector(boardStats.currentPlayer.Username,
             OnEngineManagerChangedCallback,
             OnOtherPlayerConnectedCallback,
             OnGameStartedCallback,
@@ -77,19 +77,19 @@ public class ServerController : MonoBehaviour
     /// </summary>
     public void OnDisconnect()
     {
-        if (c != null)
+        if (connector != null)
         {
             Debug.Log("OnDisconnect(poss game over) -> THEIR MOVE");
-            c.disconnect();
+            connector.disconnect();
         }
     }
 
     public void OnGameOver()
     {
-        if (c != null)
+        if (connector != null)
         {
             Debug.Log("ON GAME OVER -> MY MOVE");
-            c.sendGameOver();
+            connector.sendGameOver();
         }
     }
 

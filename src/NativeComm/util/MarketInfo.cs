@@ -16,13 +16,13 @@ namespace NativeComm.util {
         public const int TIZEN = 7;
 
         private readonly int type;
-        private readonly string a;
-        private readonly string b;
+        private readonly string firstId;
+        private readonly string secondId;
 
-        public MarketInfo(int type, string a, string b) {
+        public MarketInfo(int type, string firstId, string secondId) {
             this.type = type;
-            this.a = a;
-            this.b = b;
+            this.firstId = firstId;
+            this.secondId = secondId;
         }
 
         public MarketInfo(int type, string id) : this(type, id, null) {
@@ -33,9 +33,9 @@ namespace NativeComm.util {
         /// </summary>
         public void export(Dictionary<string, object> data) {
             data["mt"] = type;
-            data["ma"] = a;
-            if (b != null) {
-                data["mb"] = b;
+            data["ma"] = firstId;
+            if (secondId != null) {
+                data["mb"] = secondId;
             }
         }
     }
