@@ -1174,8 +1174,7 @@ namespace NativeComm.core {
                 case NComm.Platform.WSA:
                     return new MarketInfo(MarketInfo.UWP, protocol, uwpMarketId);
                 case NComm.Platform.ThirdParty:
-                    int stVariant = getStoreVariant();
-                    if (stVariant == NComm.THIRD_PARTY_FB_WEBGL) {
+                    if (getStoreVariant() == NComm.THIRD_PARTY_FB_WEBGL) {
                         return new MarketInfo(MarketInfo.FB_WEBGL, fbId, fbNamespace);
                     }
                     break;
